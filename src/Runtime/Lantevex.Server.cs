@@ -16,6 +16,7 @@ internal class LantevexServerTray : System.Windows.Forms.ApplicationContext {
   static string RunName;
   static string RootId;
   static string TestReport;
+  static string Releases;
   static bool Preview;
   static System.Threading.Mutex Instance;
   static readonly System.Web.Script.Serialization.JavaScriptSerializer Json = new System.Web.Script.Serialization.JavaScriptSerializer();
@@ -33,6 +34,7 @@ internal class LantevexServerTray : System.Windows.Forms.ApplicationContext {
       Node = Option(args, "--node=") ?? System.IO.Path.Combine(Root, "runtime", "node.exe");
       using (System.Security.Cryptography.SHA256 sha = System.Security.Cryptography.SHA256.Create()) { RunName = "LANTEVEX.Server." + System.BitConverter.ToString(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(Root.Replace('\\', '/').ToLowerInvariant()))).Replace("-", "").Substring(0, 16); }
       RootId = RunName.Substring("LANTEVEX.Server.".Length).ToLowerInvariant(); TestReport = Option(args, "--test-report="); Preview = Option(args, "--preview=") != null;
+      Releases = Option(args, "--releases=") ?? "https://www.releases.example";
       if (System.Array.IndexOf(args, "--startup-enable") >= 0 || System.Array.IndexOf(args, "--startup-disable") >= 0) { SetStartup(System.Array.IndexOf(args, "--startup-enable") >= 0); return; }
       bool created; Instance = new System.Threading.Mutex(true, @"Local\" + RunName, out created); if (!created) return;
       using (var tray = new LantevexServerTray()) { string preview = Option(args, "--preview="); if (preview != null) { tray.menu.Show(new System.Drawing.Point(0, 0)); System.Windows.Forms.Application.DoEvents(); using (var image = new System.Drawing.Bitmap(tray.menu.Width, tray.menu.Height)) { tray.menu.DrawToBitmap(image, new System.Drawing.Rectangle(System.Drawing.Point.Empty, image.Size)); image.Save(preview); } tray.menu.Close(); return; } else System.Windows.Forms.Application.Run(tray); } Instance.ReleaseMutex();
@@ -92,8 +94,8 @@ internal class LantevexServerTray : System.Windows.Forms.ApplicationContext {
   static async Task<string> Get(string address, int timeout) { var request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(address); request.Timeout = timeout; request.ReadWriteTimeout = timeout; request.AllowAutoRedirect = false; using (var response = (System.Net.HttpWebResponse)(await request.GetResponseAsync())) using (var reader = new System.IO.StreamReader(response.GetResponseStream())) return await reader.ReadToEndAsync(); }
   void Open(string path) { Process.Start(new ProcessStartInfo("http://127.0.0.1:" + port + path) { UseShellExecute = true }); }
   async System.Threading.Tasks.Task Updates() {
-    try { string response = await Get("https://www.releases.example/api/releases/server", 15000); var release = Json.DeserializeObject(response) as System.Collections.Generic.Dictionary<string, object>; Version latest, installed; if (release == null || !Version.TryParse(System.Convert.ToString(release["version"]), out latest) || !Version.TryParse(version, out installed)) throw new System.Exception("La version publiée n’est pas disponible.");
-      if (latest > installed) { if (System.Windows.Forms.MessageBox.Show("LANTEVEX Server " + latest + " est disponible.\nVotre version : " + version + ".\n\nOuvrir le téléchargement de la mise à jour ? Votre compte et vos bibliothèques seront conservés.", "Mise à jour LANTEVEX", System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Information) == System.Windows.Forms.DialogResult.Yes) Process.Start("https://www.releases.example/downloads/server-setup"); }
+    try { string response = await Get(Releases + "/api/releases/server", 15000); var release = Json.DeserializeObject(response) as System.Collections.Generic.Dictionary<string, object>; Version latest, installed; if (release == null || !Version.TryParse(System.Convert.ToString(release["version"]), out latest) || !Version.TryParse(version, out installed)) throw new System.Exception("La version publiée n’est pas disponible.");
+      if (latest > installed) { if (System.Windows.Forms.MessageBox.Show("LANTEVEX Server " + latest + " est disponible.\nVotre version : " + version + ".\n\nOuvrir le téléchargement de la mise à jour ? Votre compte et vos bibliothèques seront conservés.", "Mise à jour LANTEVEX", System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Information) == System.Windows.Forms.DialogResult.Yes) Process.Start(Releases + "/downloads/server-setup"); }
       else System.Windows.Forms.MessageBox.Show("Votre serveur est à jour (" + version + ").", "Mise à jour LANTEVEX", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
     } catch (System.Exception error) { System.Windows.Forms.MessageBox.Show("Impossible de vérifier les mises à jour.\n" + error.Message, "Mise à jour LANTEVEX", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning); }
   }
